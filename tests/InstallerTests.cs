@@ -57,7 +57,8 @@ public class InstallerTests
         Assert.Equal(0, Run(home).Code);
         string config = Path.Combine(dir, "BRINOFEN Canvas.exe.config");
         string packageConfig = File.ReadAllText(config);
-        foreach (string file in new[] { "global_config.json", "api/.env", "data/settings.json", "data/mine.json" })
+        string[] userFiles = new[] { "global_config.json", "api/.env", "data/settings.json", "data/mine.json" };
+        foreach (string file in userFiles)
         {
             File.WriteAllText(Path.Combine(dir, file), "user's " + file);
         }
@@ -65,7 +66,7 @@ public class InstallerTests
 
         Assert.Equal(0, Run(home).Code);
 
-        foreach (string file in new[] { "global_config.json", "api/.env", "data/settings.json", "data/mine.json" })
+        foreach (string file in userFiles)
         {
             Assert.Equal("user's " + file, File.ReadAllText(Path.Combine(dir, file)));
         }
