@@ -46,10 +46,16 @@ internal static class Program
                 }
             }
 
-            Directory.CreateDirectory(installDir);
-            ExtractZip(tempZip, installDir);
-            // A temp file left behind does not fail the install.
-            try { File.Delete(tempZip); } catch {}
+            try
+            {
+                Directory.CreateDirectory(installDir);
+                ExtractZip(tempZip, installDir);
+            }
+            finally
+            {
+                // A temp file left behind does not fail the install.
+                try { File.Delete(tempZip); } catch {}
+            }
 
             string exe = Path.Combine(installDir, "BRINOFEN Canvas.exe");
             if (!File.Exists(exe))
